@@ -137,9 +137,9 @@ namespace MinecraftModule
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void SaveMinecraftServerSettings(bool OverwriteAll = false)
 		{
-			LoadMinecraftServerSettings();
 			if (OverwriteAll)
 			{
+				LoadMinecraftServerSettings();
 				foreach (var setting in settings.Sections.SelectMany(s => s.Value.GetTaggedValues(includeDisabled: false)))
 				{
 					string value = (setting.Value ?? "").ToString();
