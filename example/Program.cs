@@ -59,7 +59,7 @@ app.Stop();
 // Calls a public method of the web API with its arguments by name, as the panel's web API does.
 static async Task<object> Call(WebMethodsBase api, string name, JObject args)
 {
-	MethodInfo method = api.GetType().GetMethod(name) ?? throw new MissingMethodException(name);
+	MethodInfo method = api.GetType().GetMethod(name) ?? throw new MissingMethodException("No such web method: " + name);
 	object[] values = method.GetParameters()
 		.Select(p => args.GetValue(p.Name, StringComparison.OrdinalIgnoreCase)?.ToObject(p.ParameterType)
 			?? (p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null))

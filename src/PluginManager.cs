@@ -81,7 +81,7 @@ namespace MinecraftModule
 			{
 				plugin.PluginFilename ??= ProposePluginFilename(plugin);
 				log.Activity($"Deleting plugin {plugin.name} ({plugin.PluginFilename})");
-				File.Delete(plugin.PluginFilename);
+				File.Delete(Path.Combine(PluginBasePath, plugin.PluginFilename));
 				InstalledPlugins.Remove(plugin);
 				return true;
 			}

@@ -211,6 +211,7 @@ namespace MinecraftModule
                     {
                         string pluginName = entry.FileName.Substring(0, entry.FileName.Length - 4);
                         outputFilename = pluginMgr.ProposePluginFilename(plugin, pluginName, true);
+                        plugin.PluginFilename = outputFilename;
                     }
                     if(CommonFilenames.Any(f => entry.FileName.StartsWith(f, StringComparison.InvariantCultureIgnoreCase)))
                     {
@@ -517,8 +518,11 @@ namespace MinecraftModule
         public ActionResult InstallModpack(string FilePath)
         {
             string location = Path.Combine(settings.Minecraft.ServerPath, FilePath);
-            ZipFile file = new ZipFile(location);
-            ZipEntry modsDir = file.Entries.FirstOrDefault((e) => e.IsDirectory && e.FileName == "mods");
+            using ZipFile file = new ZipFile(location);
+            ZipEntry modsDir = file.Entries.FirstOrDefault((e) => e.IsDirectory && e.FileName == "mods/");
+            if (modsDir == null)
+                return ActionResult.FailureReason("The modpack has no mods folder.");
+            file.ExtractAll(settings.Minecraft.ServerPath, ExtractExistingFileAction.OverwriteSilently);
             return ActionResult.Success;
         }
 
