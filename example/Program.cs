@@ -19,6 +19,7 @@ Utilities.DefaultLogger = log;
 var module = new ModuleMain(log, new JsonConfigSerializer(), new PlatformInfo(), new RunningTasksManager());
 module.Init(out IApplicationWrapper app, out WebMethodsBase api);
 module.PostInit();
+SettingStore settings = module.SettingStores.Single();
 
 string line;
 while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
@@ -39,10 +40,10 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
 				break;
 			case "set":
 				string[] setting = rest.Split(' ', 2);
-				module.settings.SetValue(setting[0], setting.Length > 1 ? setting[1] : "");
+				settings.SetValue(setting[0], setting.Length > 1 ? setting[1] : "");
 				break;
 			case "choices":
-				Print(module.settings.GetSelectionValues(rest, app));
+				Print(settings.GetSelectionValues(rest, app));
 				break;
 			default:
 				Print(await Call(api, words[0], rest == "" ? new JObject() : JObject.Parse(rest)));

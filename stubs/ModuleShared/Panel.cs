@@ -2,7 +2,6 @@
 // platform info, task list, and the WEB_STANDIN_URL network setting.
 using Newtonsoft.Json;
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 
@@ -39,15 +38,8 @@ namespace ModuleShared
 
 	public class RunningTasksManager : IRunningTasksManager
 	{
-		public List<RunningTask> Tasks { get; } = new List<RunningTask>();
-
-		public RunningTask CreateTask(string name, string description, bool hidden, bool showProgress, bool cancellable, object owner, bool fastUpdates, bool important)
-		{
-			var task = new RunningTask { Name = name, Description = description };
-			lock (Tasks)
-				Tasks.Add(task);
-			return task;
-		}
+		public RunningTask CreateTask(string name, string description, bool hidden, bool showProgress, bool cancellable, object owner, bool fastUpdates, bool important) =>
+			new RunningTask { Name = name, Description = description };
 	}
 
 	// Sends every http(s)://HOST/PATH?Q that WebRequest.Create makes to <stand-in URL>HOST/PATH?Q.

@@ -24,12 +24,11 @@ namespace MinecraftModule.Tests
 		public readonly ModuleMain Module;
 		public readonly MinecraftApp App;
 		public readonly WebMethods Api;
-		public readonly RunningTasksManager Tasks = new RunningTasksManager();
 
 		public TestHost(Action<string> prepareServerFolder = null)
 		{
 			prepareServerFolder?.Invoke(ServerPath);
-			Module = new ModuleMain(Log, new JsonConfigSerializer(), new PlatformInfo(), Tasks);
+			Module = new ModuleMain(Log, new JsonConfigSerializer(), new PlatformInfo(), new RunningTasksManager());
 			Module.settings.Minecraft.ServerPath = ServerPath;
 			Module.settings.Minecraft.PortNumber = FreePort();
 			Module.settings.Java.CustomPath = Path.Combine(AppContext.BaseDirectory, "MinecraftServer");
