@@ -218,10 +218,14 @@ namespace MinecraftModule
                         outputFilename = $"{plugin.id}_{entry.FileName}";
                     }
 
-                    if(!Directory.Exists(extractPath))
-                        Directory.CreateDirectory(extractPath);
+                    string outputPath = Path.GetFullPath(Path.Combine(extractPath, outputFilename));
+                    if(!outputPath.StartsWith(Path.GetFullPath(extractPath) + Path.DirectorySeparatorChar))
+                        continue;
 
-                    using(FileStream fs = new FileStream(Path.Combine(extractPath, outputFilename), FileMode.Create, FileAccess.Write, FileShare.None))
+                    if(!Directory.Exists(Path.GetDirectoryName(outputPath)))
+                        Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
+
+                    using(FileStream fs = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None))
                         entry.Extract(fs);
                 }
             }

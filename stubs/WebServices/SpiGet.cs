@@ -54,7 +54,8 @@ namespace WebServices
 			byte[] jar = Zip(("plugin.yml", $"name: {name}\nversion: {resource["version"]["id"]}\nmain: standin.{name.Replace(" ", "")}\n"));
 			if (!((string)resource["file"]["type"]).EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
 				return new Reply(200, "application/java-archive", jar);
-			return new Reply(200, "application/zip", Zip((name.Replace(" ", "") + ".jar", jar), ("README.txt", $"{name}: put the jar in plugins/.\n")));
+			return new Reply(200, "application/zip", Zip((name.Replace(" ", "") + ".jar", jar), ("README.txt", $"{name}: put the jar in plugins/.\n"),
+				(name.Replace(" ", "") + "/config.yml", "undo-limit: 10\n")));
 		}
 
 		private static byte[] Zip(params (string Name, object Data)[] entries)

@@ -59,6 +59,7 @@ namespace MinecraftModule.Tests
 			await Install(host, 21003, "\"name\":\"Terra Tools\"");
 			Assert.True(File.Exists(Path.Combine(plugins, "21003-v50377__TerraTools.jar")));
 			Assert.True(File.Exists(Path.Combine(plugins, "21003_README.txt")));
+			Assert.True(File.Exists(Path.Combine(plugins, "TerraTools", "config.yml")));
 
 			host.Api.BukGetRemovePlugin(21003);
 			Assert.False(File.Exists(Path.Combine(plugins, "21003-v50377__TerraTools.jar")));
