@@ -82,7 +82,8 @@ namespace MinecraftModule
 				settings.NotifySettingModified(this, new SettingModifiedEventArgs(() => settings.Java.CustomOpts));
 			}
 
-			LoadMinecraftServerSettings();
+			if (!LoadMinecraftServerSettings())
+				return;
 
 			if (e.SettingInfo != null && !string.IsNullOrEmpty(e.SettingInfo.Tag) && MinecraftServerSettings.ContainsKey(e.SettingInfo.Tag))
 			{
@@ -100,12 +101,12 @@ namespace MinecraftModule
 			SaveMinecraftServerSettings(false);
 		}
 
-		private void LoadMinecraftServerSettings()
+		private bool LoadMinecraftServerSettings()
 		{
 			MinecraftServerSettings = new Dictionary<string, string>();
 			string path = Path.Combine(settings.Minecraft.ServerPath, MinecraftServerConfigFile);
 
-			if (!File.Exists(path)) { return; }
+			if (!File.Exists(path)) { return true; }
 
 			IEnumerable<string> rawData;
 			try
@@ -116,7 +117,7 @@ namespace MinecraftModule
 			{
 				log.Error($"Unable to read existing Minecraft server settings: {ex.Message}");
 				log.WriteException(ex);
-				return;
+				return false;
 			}
 
 			foreach (string rd in rawData)
@@ -130,6 +131,7 @@ namespace MinecraftModule
 					}
 				}
 			}
+			return true;
 		}
 
 		private readonly string[] legacymig_OnlyWriteNetSettings = { "max-players", "server-ip", "server-port", "server-portv6" };
@@ -139,7 +141,8 @@ namespace MinecraftModule
 		{
 			if (OverwriteAll)
 			{
-				LoadMinecraftServerSettings();
+				if (!LoadMinecraftServerSettings())
+					return;
 				foreach (var setting in settings.Sections.SelectMany(s => s.Value.GetTaggedValues(includeDisabled: false)))
 				{
 					string value = (setting.Value ?? "").ToString();
