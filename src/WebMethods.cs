@@ -282,7 +282,7 @@ namespace MinecraftModule
                 var time = DateTime.UtcNow.AddDays(-1);
 
                 //check if file is expired
-                if (png.LastWriteTime <= time)
+                if (png.LastWriteTimeUtc <= time)
                 {
                     try
                     {
@@ -594,7 +594,7 @@ namespace MinecraftModule
         public void LoadWhitelist()
         {
             var wlLocation = Path.Combine(app.Module.settings.Minecraft.ServerPath, "whitelist.json");
-            if (WhitelistData != null && WhitelistLastLoad > new FileInfo(wlLocation).LastWriteTime)
+            if (WhitelistData != null && WhitelistLastLoad > new FileInfo(wlLocation).LastWriteTimeUtc)
                 return;
             WhitelistLastLoad = DateTime.UtcNow;
 
@@ -650,7 +650,7 @@ namespace MinecraftModule
         public void LoadOPs()
         {
             var opLocation = Path.Combine(app.Module.settings.Minecraft.ServerPath, "ops.json");
-            if (OPData != null && OPListLastLoad > new FileInfo(opLocation).LastWriteTime)
+            if (OPData != null && OPListLastLoad > new FileInfo(opLocation).LastWriteTimeUtc)
                 return;
             OPListLastLoad = DateTime.UtcNow;
 

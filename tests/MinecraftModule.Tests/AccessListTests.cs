@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -38,6 +39,37 @@ namespace MinecraftModule.Tests
 
 			host.Api.RemoveWhitelistEntry(RedstoneRosa);
 			Assert.Equal("[]", host.ReadFile("whitelist.json"));
+		}
+
+		[Fact]
+		public void ListsEditedAfterTheyWereReadAndHeadsUnderADayOldAreKeptByUtcTimeWestOfUtc()
+		{
+			string zone = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "America/Chicago");
+			TimeZoneInfo.ClearCachedData();
+			try
+			{
+				using var host = new TestHost();
+				Assert.Empty(host.Api.GetWhitelist());
+				Assert.Empty(host.Api.LoadOPList());
+				Thread.Sleep(100);
+				File.WriteAllText(Path.Combine(host.ServerPath, "ops.json"), $"[{{\"name\":\"BlockSmith\",\"uuid\":\"{BlockSmith}\",\"level\":4}}]");
+				File.WriteAllText(Path.Combine(host.ServerPath, "whitelist.json"), $"[{{\"name\":\"RedstoneRosa\",\"uuid\":\"{RedstoneRosa}\"}}]");
+				Assert.Equal("BlockSmith", host.Api.LoadOPList().Single().name);
+				Assert.Equal("RedstoneRosa", host.Api.GetWhitelist().Single().name);
+
+				string head = Path.Combine(Skins, Guid.NewGuid().ToString("N") + ".png");
+				File.WriteAllText(head, "");
+				File.SetLastWriteTimeUtc(head, DateTime.UtcNow.AddHours(-20));
+				host.Api.LoadSkins();
+				Assert.True(File.Exists(head));
+				File.Delete(head);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
+			}
 		}
 
 		private static Bitmap Head(TestHost host, string id)
