@@ -222,8 +222,7 @@ namespace MinecraftModule
                     if(!outputPath.StartsWith(Path.GetFullPath(extractPath) + Path.DirectorySeparatorChar))
                         continue;
 
-                    if(!Directory.Exists(Path.GetDirectoryName(outputPath)))
-                        Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
+                    Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
 
                     using(FileStream fs = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None))
                         entry.Extract(fs);
