@@ -381,9 +381,7 @@ namespace MinecraftModule
 			var ret = new List<string>() { "[Autoselect]" };
 
 			if (Directory.Exists(c.Minecraft.ServerPath)) {
-				ret.AddRange(Enumerable.Select(Enumerable.Where(new DirectoryInfo(c.Minecraft.ServerPath).EnumerateFiles("*.jar"), f => !f.Name.Contains(
-					"installer", StringComparison.OrdinalIgnoreCase
-			)), f => f.Name));
+				ret.AddRange(new DirectoryInfo(c.Minecraft.ServerPath).EnumerateFiles("*.jar").Where(f => !f.Name.Contains("installer", StringComparison.OrdinalIgnoreCase)).Select(f => f.Name));
 			}
 			return ret;
 		}
@@ -444,7 +442,7 @@ namespace MinecraftModule
 			if (Directory.Exists(c.Minecraft.ServerPath)) {
 				try {
 					var di = new DirectoryInfo(c.Minecraft.ServerPath);
-					worlds.AddRange(Enumerable.Select(Enumerable.Where(di.EnumerateDirectories(), d => Enumerable.Any(d.EnumerateFiles(), f => f.Name == "level.dat")), d => d.Name));
+					worlds.AddRange(di.EnumerateDirectories().Where(d => d.EnumerateFiles().Any(f => f.Name == "level.dat")).Select(d => d.Name));
 				} catch(Exception ex){
 					Utilities.DefaultLogger.Error("Unable to update selection source for Minecraft world list.");
                     Utilities.DefaultLogger.WriteException(ex);
