@@ -49,8 +49,7 @@ namespace MinecraftModule
 				app.InjectOutput("Installer", data);
 			};
 
-			WebMethods Webmethods = new WebMethods(pm, tasks, log, app, currentPlatform, settings);
-			APIMethods = Webmethods;			
+			APIMethods = new WebMethods(pm, tasks, log, app, currentPlatform, settings);
 		}
 
 		public override void PostInit()
@@ -120,14 +119,14 @@ namespace MinecraftModule
 				return false;
 			}
 
-			foreach (string rd in rawData)
+			foreach (string line in rawData)
 			{
-				if (!rd.StartsWith("#"))
+				if (!line.StartsWith("#"))
 				{
-					var i = rd.Split(new[] { '=' }, 2);
-					if (i.Length == 2)
+					var pair = line.Split(new[] { '=' }, 2);
+					if (pair.Length == 2)
 					{
-						MinecraftServerSettings[i[0]] = i[1];
+						MinecraftServerSettings[pair[0]] = pair[1];
 					}
 				}
 			}
