@@ -84,7 +84,7 @@ namespace MinecraftModule
         public JSONRawResponse BukGetInstalledPlugins()
         {
 
-            return new JSONRawResponse(Newtonsoft.Json.JsonConvert.SerializeObject(pluginMgr.InstalledPlugins));
+            return new JSONRawResponse(JsonConvert.SerializeObject(pluginMgr.InstalledPlugins));
         }
 
         [JSONMethod]
@@ -177,19 +177,19 @@ namespace MinecraftModule
             else
             {
                 string actualName = Regex.Replace(plugin.name, "[^a-z\\d-_]", "", RegexOptions.IgnoreCase);
-                string zipDownloadPath = pluginMgr.ProposePluginFilename(plugin, actualName, false);
+                string jarDownloadPath = pluginMgr.ProposePluginFilename(plugin, actualName, false);
                 
-                await Utilities.DownloadFileWithProgressAsync(plugin.DownloadURL, zipDownloadPath, PluginInstallTask, true, "CaldaNix/AMP_DLM");
+                await Utilities.DownloadFileWithProgressAsync(plugin.DownloadURL, jarDownloadPath, PluginInstallTask, true, "CaldaNix/AMP_DLM");
                 
-                if(!File.Exists(zipDownloadPath))
+                if(!File.Exists(jarDownloadPath))
                 {
                     PluginInstallTask.End(TaskState.Failed, "Download from SpiGet failed.");
                     return;
                 }
 
-                if(new FileInfo(zipDownloadPath).Length == 0)
+                if(new FileInfo(jarDownloadPath).Length == 0)
                 {
-                    File.Delete(zipDownloadPath);
+                    File.Delete(jarDownloadPath);
                     PluginInstallTask.End(TaskState.Failed, "This plugin is not availble on SpiGet at this time, and should be manually uploaded via the file manager.\n\nDetails: SpiGet service returned a file with a length of 0.");
                     return;
                 }
@@ -297,7 +297,7 @@ namespace MinecraftModule
                     WhitelistEntry wle = WhitelistData.Where((usr) => usr.uuid == Path.GetFileNameWithoutExtension(png.Name)).FirstOrDefault();
                     if (wle != null)
                         wle.hasSkin = true;
-                    WebMethods.OPEntry ope = OPData.Where((usr) => usr.uuid == Path.GetFileNameWithoutExtension(png.Name)).FirstOrDefault();
+                    OPEntry ope = OPData.Where((usr) => usr.uuid == Path.GetFileNameWithoutExtension(png.Name)).FirstOrDefault();
                     if (ope != null)
                         ope.hasSkin = true;
                 }
@@ -379,13 +379,13 @@ namespace MinecraftModule
                     if (textures == null || textures.textures?.Skin?.url == null)
                         return Steve;
 
-                    var result = System.Drawing.Image.FromStream(new MemoryStream(wc.DownloadData(textures.textures.Skin.url)));
+                    var skin = System.Drawing.Image.FromStream(new MemoryStream(wc.DownloadData(textures.textures.Skin.url)));
 
                     var cropped = new System.Drawing.Bitmap(64, 64, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                     var g = System.Drawing.Graphics.FromImage(cropped);
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                     g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
-                    g.DrawImage(result, new System.Drawing.Rectangle(0, 0, 64, 64), new System.Drawing.Rectangle(8, 8, 8, 8), System.Drawing.GraphicsUnit.Pixel);
+                    g.DrawImage(skin, new System.Drawing.Rectangle(0, 0, 64, 64), new System.Drawing.Rectangle(8, 8, 8, 8), System.Drawing.GraphicsUnit.Pixel);
                     g.Save();
 
                     using (var stream = new MemoryStream())
@@ -416,8 +416,7 @@ namespace MinecraftModule
             else
                 bytes = Steve;
 
-            string s = Convert.ToBase64String(bytes);
-            return "data:image/gif;base64," + s;
+            return "data:image/gif;base64," + Convert.ToBase64String(bytes);
         }
 
 #pragma warning disable CS0169
@@ -685,12 +684,12 @@ namespace MinecraftModule
 
         private ProfileLookupResponse LookupFromMojang(string UserOrUUID)
         {
-            string result = "https://api.mojang.com/users/profiles/minecraft/" + UserOrUUID;
+            string url = "https://api.mojang.com/users/profiles/minecraft/" + UserOrUUID;
             using (WebClient webClient = new WebClient())
             {
                 try
                 {
-                    return JsonConvert.DeserializeObject<ProfileLookupResponse>(webClient.DownloadString(result));
+                    return JsonConvert.DeserializeObject<ProfileLookupResponse>(webClient.DownloadString(url));
                 }
                 catch
                 {
@@ -734,7 +733,7 @@ namespace MinecraftModule
         public void RemoveOPEntry(string UserOrUUID)
         {
             var user = OPData.Where((u) => u.uuid == UserOrUUID || u.name == UserOrUUID).FirstOrDefault();
-            if (OPData.Contains((user)))
+            if (OPData.Contains(user))
             {
                 OPData.Remove(user);
 
@@ -782,7 +781,7 @@ namespace MinecraftModule
         public void RemoveWhitelistEntry(string UserOrUUID)
         {
             var user = WhitelistData.Where((u) => u.uuid == UserOrUUID || u.name == UserOrUUID).FirstOrDefault();
-            if (WhitelistData.Contains((user)))
+            if (WhitelistData.Contains(user))
             {
                 WhitelistData.Remove(user);
 
