@@ -7,7 +7,6 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ModuleShared;
-using static MinecraftModule.PluginManager;
 
 namespace MinecraftModule
 {
