@@ -198,9 +198,9 @@ namespace MinecraftModule
             }
         }
 
-        void ExtractDownloadedPlugin(PluginManager.PluginEntry plugin, string targetFilename)
+        void ExtractDownloadedPlugin(PluginManager.PluginEntry plugin, string zipFilename)
         {
-            using(ZipFile zipFile = new ZipFile(targetFilename))
+            using(ZipFile zipFile = new ZipFile(zipFilename))
             {
                 string extractPath = pluginMgr.PluginBasePath;
 
